@@ -149,7 +149,7 @@ namespace Sage50PayInFull
             Console.WriteLine("# Input parsed");
 
             // Initialize SDO with activation code
-            sdo = (SageDataObject220.SDOEngine)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("822F6971-7E17-4C51-9CBC-A01B25D534C1")));
+            sdo = new SageDataObject220.SDOEngine();
             if (!sdo.IsRegistered)
             {
                 sdo.Register("DEVELOP", "ACTIVATION_KEY", "PayInFullApp", "Jane Developer", (int)SageDataObject220.enumLimitedToProduct.itw_line_SIL50);
