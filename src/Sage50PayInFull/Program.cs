@@ -213,11 +213,12 @@ namespace Sage50PayInFull
                 cn.Header.Fields("INV_REF").Value = config.Reference;
                 cn.Header.Fields("DETAILS").Value = config.Details;
 
-                // Work out how much we will be receipting
+                // Work out how much we will be receipting; an overpaid split owes nothing
                 receiptJson.receiptValueTotal = 0;
                 foreach (var entry in splits)
                 {
-                    receiptJson.receiptValueTotal += entry.Outstanding;
+                    if (entry.Outstanding > 0)
+                        receiptJson.receiptValueTotal += entry.Outstanding;
                 }
 
                 // Add item

@@ -88,9 +88,15 @@ namespace Sage50PayInFull.Tests
         [Fact]
         public void PaysInvoiceSplitsFromPipe()
         {
-            var result = Result(Run(Request(1, 2), "--pipe"));
+            // Split 6 overpaid by 10: it must neither lower the receipt nor be allocated.
+            var ledger = Ledger();
+            ledger["Splits"][5]["AMOUNT_PAID"] = 40m;
+            File.WriteAllText(ledgerFile, ledger.ToString());
+
+            var result = Result(Run(Request(1, 2, 6), "--pipe"));
 
             Assert.True(result.flag_imported);
+            Assert.Equal(180.6m, result.receiptValueTotal);
             Assert.Equal(180.6m, result.receiptValueAllocated);
             Assert.Equal(60.6m, (decimal)Ledger()["Splits"][1]["AMOUNT_PAID"]);
         }
